@@ -141,7 +141,7 @@ namespace MMDMotionFilter
                 // only ends the copy and does not fail the load.
                 try
                 {
-                    while (reader.PeekChar() != -1)
+                    while (reader.BaseStream.Position < reader.BaseStream.Length)
                     {
                         m_endByteList.Add(reader.ReadByte());
                     }
@@ -261,11 +261,11 @@ namespace MMDMotionFilter
             m_keys[0].convertedNum = 0;
             for (int i = 1; i < m_keys.Length; i++)
             {
-                // A run boundary is wherever the flag changes; the new run is anchored at the
-                // previous frame's converted number.
+                // A run boundary is wherever the flag changes; the new run starts one frame after
+                // the previous frame's converted number.
                 if ((!lastState && m_keys[i].isFiltering) || (lastState && !m_keys[i].isFiltering))
                 {
-                    current = m_keys[i-1].convertedNum;
+                    current = m_keys[i-1].convertedNum + 1;
                     start   = (uint)i;
                 }
 
