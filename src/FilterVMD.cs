@@ -357,7 +357,7 @@ namespace MMDMotionFilter
 
                                 
                             }
-                            newList.Add(new MMDPoseDataVMD(list[list.Count-1]));
+                            if (list.Count > 1) newList.Add(new MMDPoseDataVMD(list[list.Count-1]));
                             newTable.Add(key, newList);
                         }
                         break;

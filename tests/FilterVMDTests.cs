@@ -201,6 +201,17 @@ namespace MMDMotionFilter.Tests
         }
 
         [Fact]
+        public void SlimExtremum_KeepsTheOnlyKeyOfABoneOnce()
+        {
+            List<Key> keys = Bone("センター", 0, 0, 0, 5, 0, 0, 0);
+            keys.AddRange(Bone("頭", 0));
+            FilterVMD filter = Load(keys);
+            filter.setKeyScopeAllTrue();
+            Assert.True(filter.sliming(Method.SLIM_EXTREMUM, new double[] { 0.1, 0.1 }));
+            Assert.Equal(new uint[] { 0 }, Frames(Save(filter), "頭"));
+        }
+
+        [Fact]
         public void Sliming_RefusesTooFewParametersAndAFractionGivingIndexZero()
         {
             FilterVMD filter = Load(Bone("センター", 0, 0, 0, 5, 0, 0, 0));
