@@ -12,7 +12,7 @@ namespace MMDMotionFilter
 {
     /// <summary>
     /// Per-frame flags for the selected frame range; index is the frame number, from 0 to
-    /// m_motionNum inclusive.
+    /// lastFrame() inclusive.
     /// </summary>
     struct MMDKeyData
     {
@@ -207,8 +207,8 @@ namespace MMDMotionFilter
                 }
             }
             // Rebuilt on every call, so earlier selections are discarded; frames beyond
-            // m_motionNum are ignored.
-            m_keys = new MMDKeyData[m_motionNum+1];
+            // lastFrame() are ignored.
+            m_keys = new MMDKeyData[lastFrame()+1];
             for (int j = 0; j < m_keys.Length; j++)
             {
                 m_keys[j].isFiltering  = false;
@@ -216,7 +216,7 @@ namespace MMDMotionFilter
             }
             for (int j = 0; j < scopeList.Count; j++)
             {
-                if (scopeList[j] <= m_motionNum)
+                if (scopeList[j] < m_keys.Length)
                 {
                     m_keys[scopeList[j]].isFiltering = true;
                 }
@@ -225,7 +225,7 @@ namespace MMDMotionFilter
             {
                 for (int k = rangeList[j][0]; k < rangeList[j][1] + 1; k++)
                 {
-                    if (k <= m_motionNum)
+                    if (k < m_keys.Length)
                     {
                         m_keys[k].isFiltering = true;
                     }
@@ -236,7 +236,7 @@ namespace MMDMotionFilter
 
         public bool setKeyScopeAllTrue()
         {
-            m_keys = new MMDKeyData[m_motionNum + 1];
+            m_keys = new MMDKeyData[lastFrame() + 1];
             for (int j = 0; j < m_keys.Length; j++)
             {
                 m_keys[j].isFiltering  = true;
@@ -247,6 +247,22 @@ namespace MMDMotionFilter
         }
 
         /// <summary>
+        /// The last frame that m_keys must cover: the largest frame number of any key.
+        /// </summary>
+        private uint lastFrame()
+        {
+            uint last = 0;
+            foreach (List<MMDPoseDataVMD> list in m_partTable.Values)
+            {
+                foreach (MMDPoseDataVMD data in list)
+                {
+                    last = System.Math.Max(last, data.m_key);
+                }
+            }
+            return last;
+        }
+
+        /// <summary>
         /// Re-times selected frames by dividing their offset from the start of each selected run by
         /// speed. Example: a run starting at frame 10 that maps to 10, speed 2, frame 16 maps to 10
         /// + 6/2 = 13. Unselected runs continue one frame per frame from where the previous run
@@ -254,7 +270,7 @@ namespace MMDMotionFilter
         /// </summary>
         public bool setSpeed(double speed)
         {
-            bool   lastState = true;
+            bool   lastState = m_keys[0].isFiltering;
             uint   start     = 0;
             uint   current   = 0;
 
@@ -294,8 +310,8 @@ namespace MMDMotionFilter
         }
 
         /// <summary>
-        /// Removes keyframes from each bone list. Lists are sorted first because m_keys is indexed
-        /// by the position in the list, not by the stored frame number.
+        /// Removes keyframes from each bone list. Lists are sorted first so that neighbouring keys
+        /// in the list are neighbouring frames; m_keys is indexed by each key's frame number.
         /// </summary>
         public bool sliming(FilterMethod method, double[] dparams)
         {
@@ -319,7 +335,7 @@ namespace MMDMotionFilter
                                                         
                             for (int i = 0; i < list.Count; i++)
                             {
-                                if(!m_keys[i].isFiltering || i % interval == 0)
+                                if(!m_keys[list[i].m_key].isFiltering || i % interval == 0)
                                     newList.Add(new MMDPoseDataVMD(list[i]));
                             }
                             newTable.Add(key, newList);
@@ -334,7 +350,7 @@ namespace MMDMotionFilter
                             newList.Add(new MMDPoseDataVMD(list[0]));
                             for (int i = 1; i < list.Count-1; i++)
                             {
-                                if(!m_keys[i].isFiltering)
+                                if(!m_keys[list[i].m_key].isFiltering)
                                 {
                                     newList.Add( new MMDPoseDataVMD(list[i]) );
                                     continue;
@@ -389,7 +405,7 @@ namespace MMDMotionFilter
 
                             for (int i = 1; i < list.Count - 1; i++)
                             {
-                                if(!m_keys[i].isFiltering) continue;
+                                if(!m_keys[list[i].m_key].isFiltering) continue;
 
                                 MMDPoseDataVMD tmp = new MMDPoseDataVMD(list[i]);
                                 tmp.add(list[i - 1]);
@@ -441,6 +457,13 @@ namespace MMDMotionFilter
                                 diffList.Add(tmp);
                             }
 
+                            // A bone with no selected inner key has nothing to thin.
+                            if (xyzCost.Count == 0)
+                            {
+                                newTable.Add(key, list);
+                                continue;
+                            }
+
                             xyzCost.Sort();
                             xCost.Sort();
                             yCost.Sort();
@@ -472,7 +495,7 @@ namespace MMDMotionFilter
                             int diffCounter = 0;
                             for (int i = 1; i < list.Count - 1; i++)
                             {
-                                if (!m_keys[i].isFiltering)
+                                if (!m_keys[list[i].m_key].isFiltering)
                                 {
                                     newList.Add(new MMDPoseDataVMD(list[i]));
                                     continue;
@@ -555,7 +578,7 @@ namespace MMDMotionFilter
                                 sum.add(list[i + filterSize / 2]);
                                 newList.Add(new MMDPoseDataVMD(list[i]));
 
-                                if (m_keys[i].isFiltering)
+                                if (m_keys[list[i].m_key].isFiltering)
                                 {
                                     // newList[i] holds key i because exactly i keys were added
                                     // before it.
@@ -659,7 +682,7 @@ namespace MMDMotionFilter
                                 roList.Sort();
                                 piList.Sort();
                                 yaList.Sort();
-                                if (m_keys[i].isFiltering)
+                                if (m_keys[list[i].m_key].isFiltering)
                                 {
                                     // The middle element of each sorted window is the median of
                                     // filterSize values.
@@ -733,7 +756,7 @@ namespace MMDMotionFilter
                                 q.Enqueue(list[i + filterSize / 2]);
                                 newList.Add(new MMDPoseDataVMD(list[i]));
 
-                                if (m_keys[i].isFiltering)
+                                if (m_keys[list[i].m_key].isFiltering)
                                 {
                                     newList[i].set(0, 0, 0, 0, 0, 0);
 
@@ -787,7 +810,7 @@ namespace MMDMotionFilter
 
                 for (int i = 0; i < list.Count; i++)
                 {
-                    uint num = m_keys[i].convertedNum;
+                    uint num = m_keys[list[i].m_key].convertedNum;
                     bool hadKey = false;
                     for (int j = 0; j < keyList.Count; j++)
                     {

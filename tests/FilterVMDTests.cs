@@ -28,6 +28,12 @@ namespace MMDMotionFilter.Tests
             return xs.Select((x, i) => new Key { Name = name, Frame = (uint)i, X = x }).ToList();
         }
 
+        // Keys of one bone at the given frames.
+        static List<Key> Sparse(string name, params uint[] frames)
+        {
+            return frames.Select(f => new Key { Name = name, Frame = f }).ToList();
+        }
+
         static byte[] Fixed(string text, int length)
         {
             byte[] bytes = new byte[length];
@@ -146,11 +152,14 @@ namespace MMDMotionFilter.Tests
         public void SetKeyScope_SelectsListedFramesAndAllFrames()
         {
             float[] xs = Enumerable.Range(0, 25).Select(i => (float)i).ToArray();
-            // SLIM_SIMPLE with a long interval drops every selected key but the first.
-            FilterVMD filter = Load(Bone("センター", xs));
+            // SLIM_SIMPLE with a long interval drops every selected key but the first. The scope
+            // names frames, not places in a bone's list of keys.
+            FilterVMD filter = Load(Bone("センター", xs).Concat(Sparse("頭", 0, 10, 20, 30)).ToList());
             Assert.True(filter.setKeyScope("3,10-20"));
             filter.sliming(Method.SLIM_SIMPLE, new double[] { 100 });
-            Assert.Equal(new uint[] { 0, 1, 2, 4, 5, 6, 7, 8, 9, 21, 22, 23, 24 }, Frames(Save(filter), "センター"));
+            List<Key> saved = Save(filter);
+            Assert.Equal(new uint[] { 0, 1, 2, 4, 5, 6, 7, 8, 9, 21, 22, 23, 24 }, Frames(saved, "センター"));
+            Assert.Equal(new uint[] { 0, 30 }, Frames(saved, "頭"));
 
             filter = Load(Bone("センター", xs));
             Assert.True(filter.setKeyScopeAllTrue());
@@ -200,15 +209,19 @@ namespace MMDMotionFilter.Tests
             Assert.Equal(expected, Frames(Save(filter), "センター"));
         }
 
-        [Fact]
-        public void SlimExtremum_KeepsTheOnlyKeyOfABoneOnce()
+        [Theory]
+        [InlineData((int)Method.SLIM_EXTREMUM, new double[] { 0.1, 0.1 }, new uint[] { 0, 2, 3, 4, 6 })]
+        [InlineData((int)Method.SLIM_EXTREMUM_AUTO, new double[] { 0.5, 0.5 }, new uint[] { 0, 1, 2, 4, 6 })]
+        public void SlimExtremum_KeepsTheOnlyKeyOfABoneOnceAndThinsTheOthers(int method, double[] dparams, uint[] expected)
         {
             List<Key> keys = Bone("センター", 0, 0, 0, 5, 0, 0, 0);
             keys.AddRange(Bone("頭", 0));
             FilterVMD filter = Load(keys);
             filter.setKeyScopeAllTrue();
-            Assert.True(filter.sliming(Method.SLIM_EXTREMUM, new double[] { 0.1, 0.1 }));
-            Assert.Equal(new uint[] { 0 }, Frames(Save(filter), "頭"));
+            Assert.True(filter.sliming((Method)method, dparams));
+            List<Key> saved = Save(filter);
+            Assert.Equal(new uint[] { 0 }, Frames(saved, "頭"));
+            Assert.Equal(expected, Frames(saved, "センター"));
         }
 
         [Fact]
@@ -226,7 +239,8 @@ namespace MMDMotionFilter.Tests
         [Fact]
         public void SetSpeedAndChangeSpeed_RetimeTheSelectedRun()
         {
-            FilterVMD filter = Load(Bone("センター", Enumerable.Range(0, 25).Select(i => (float)i).ToArray()));
+            List<Key> keys = Bone("センター", Enumerable.Range(0, 25).Select(i => (float)i).ToArray());
+            FilterVMD filter = Load(keys.Concat(Sparse("頭", 0, 5, 16, 24)).ToList());
             Assert.True(filter.setKeyScope("10-20"));
             Assert.True(filter.setSpeed(2));
             Assert.True(filter.changeSpeed());
@@ -235,6 +249,15 @@ namespace MMDMotionFilter.Tests
             List<Key> saved = Save(filter);
             Assert.Equal(Enumerable.Range(0, 20).Select(i => (uint)i), Frames(saved, "センター"));
             Assert.Equal(new float[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 12, 14, 16, 18, 20, 21, 22, 23, 24 }, Xs(saved, "センター"));
+            // A bone with keys at some frames only keeps them where those frames go.
+            Assert.Equal(new uint[] { 0, 5, 13, 19 }, Frames(saved, "頭"));
+
+            // A run that starts at frame 1 starts after frame 0's key, which stays.
+            filter = Load(Bone("センター", 0, 1, 2, 3, 4, 5, 6, 7, 8, 9));
+            Assert.True(filter.setKeyScope("1-4"));
+            Assert.True(filter.setSpeed(2));
+            Assert.True(filter.changeSpeed());
+            Assert.Equal(new float[] { 0, 1, 3, 5, 6, 7, 8, 9 }, Xs(Save(filter), "センター"));
         }
 
         [Fact]
