@@ -102,7 +102,6 @@ namespace MMDMotionFilter
                     data.m_pad       = reader.ReadBytes( 64 );
 
                     Quaternion q = new Quaternion();
-                    q = Quaternion.Identity;
                     q.X = data.m_xRot;
                     q.Y = data.m_yRot;
                     q.Z = data.m_zRot;
@@ -110,8 +109,7 @@ namespace MMDMotionFilter
                     
                     // Converts the quaternion to roll, pitch and yaw so filters can average
                     // angles; toFile rebuilds the quaternion from these three.
-                    Matrix m = new Matrix();
-                    m = Matrix.RotationQuaternion( q );
+                    Matrix m = Matrix.RotationQuaternion( q );
                     data.m_roll  = (float)System.Math.Atan2( m.M12,m.M22 );
                     data.m_pitch = (float)System.Math.Asin( -m.M32 );
                     data.m_yaw   = (float)System.Math.Atan2( m.M31,m.M33 );
@@ -131,9 +129,9 @@ namespace MMDMotionFilter
                     }
                     else
                     {
-                        List <MMDPoseDataVMD> data_ = new List<MMDPoseDataVMD>();
-                        data_.Add( data );
-                        m_partTable.Add( name, data_ );
+                        List<MMDPoseDataVMD> list = new List<MMDPoseDataVMD>();
+                        list.Add( data );
+                        m_partTable.Add( name, list );
                     }
                 }
 
@@ -197,8 +195,7 @@ namespace MMDMotionFilter
                     }
                     else
                     {
-                        int ktd = Convert.ToInt32(keyScope[i]);
-                        scopeList.Add(ktd);
+                        scopeList.Add(Convert.ToInt32(keyScope[i]));
                     }
                 }
                 catch
@@ -212,7 +209,7 @@ namespace MMDMotionFilter
             for (int j = 0; j < m_keys.Length; j++)
             {
                 m_keys[j].isFiltering  = false;
-                m_keys[j].convertedNum = (uint)( j );
+                m_keys[j].convertedNum = (uint)j;
             }
             for (int j = 0; j < scopeList.Count; j++)
             {
@@ -240,7 +237,7 @@ namespace MMDMotionFilter
             for (int j = 0; j < m_keys.Length; j++)
             {
                 m_keys[j].isFiltering  = true;
-                m_keys[j].convertedNum = (uint)(j);
+                m_keys[j].convertedNum = (uint)j;
             }
             
             return true;
@@ -647,33 +644,27 @@ namespace MMDMotionFilter
 
                                 foreach (float tmp in x)
                                 {
-                                    float a = (float)tmp;
-                                    xlist.Add(a);
+                                    xlist.Add(tmp);
                                 }
                                 foreach (float tmp in y)
                                 {
-                                    float a = (float)tmp;
-                                    ylist.Add(a);
+                                    ylist.Add(tmp);
                                 }
                                 foreach (float tmp in z)
                                 {
-                                    float a = (float)tmp;
-                                    zlist.Add(a);
+                                    zlist.Add(tmp);
                                 }
                                 foreach (float tmp in roll)
                                 {
-                                    float a = (float)tmp;
-                                    roList.Add(a);
+                                    roList.Add(tmp);
                                 }
                                 foreach (float tmp in pitch)
                                 {
-                                    float a = (float)tmp;
-                                    piList.Add(a);
+                                    piList.Add(tmp);
                                 }
                                 foreach (float tmp in yaw)
                                 {
-                                    float a = (float)tmp;
-                                    yaList.Add(a);
+                                    yaList.Add(tmp);
                                 }
 
                                 xlist.Sort();

@@ -10,11 +10,6 @@ namespace Microsoft.DirectX
         public float Z;
         public float W;
 
-        public static Quaternion Identity
-        {
-            get { return From(System.Numerics.Quaternion.Identity); }
-        }
-
         // Roll about Z, then pitch about X, then yaw about Y.
         public static Quaternion RotationYawPitchRoll(float yaw, float pitch, float roll)
         {
