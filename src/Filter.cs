@@ -9,8 +9,8 @@ namespace MMDMotionFilter
     /// </summary>
     class Filter
     {
-        System.Collections.Generic.List<System.String> m_firstLineList = new System.Collections.Generic.List<System.String>();
-        System.Collections.Generic.List<System.String> m_endLineList = new System.Collections.Generic.List<System.String>();
+        List<string> m_firstLineList = new List<string>();
+        List<string> m_endLineList = new List<string>();
 
         /// <summary>
         /// Maps each part name to its own list of poses, kept in file order.
@@ -42,14 +42,12 @@ namespace MMDMotionFilter
 
                     if (m_partTable.ContainsKey(dPose.m_nameStr))
                     {
-                        System.Collections.Generic.List<MMDPoseData> tmpList
-                            = (System.Collections.Generic.List<MMDPoseData>)m_partTable[dPose.m_nameStr];
+                        List<MMDPoseData> tmpList = (List<MMDPoseData>)m_partTable[dPose.m_nameStr];
                         tmpList.Add(dPose);
                     }
                     else
                     {
-                        System.Collections.Generic.List<MMDPoseData> tmpList
-                            = new System.Collections.Generic.List<MMDPoseData>();
+                        List<MMDPoseData> tmpList = new List<MMDPoseData>();
                         tmpList.Add(dPose);
                         m_partTable.Add(dPose.m_nameStr, tmpList);
                     }
@@ -100,8 +98,7 @@ namespace MMDMotionFilter
             // キーワードごとに吐き出していく
             foreach ( String key in m_partTable.Keys )
             {
-                System.Collections.Generic.List<MMDPoseData> tmpList
-                    = (System.Collections.Generic.List<MMDPoseData>)m_partTable[key];
+                List<MMDPoseData> tmpList = (List<MMDPoseData>)m_partTable[key];
 
                 for (int i = 0; i < tmpList.Count; i++)
                 {

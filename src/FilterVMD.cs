@@ -65,7 +65,7 @@ namespace MMDMotionFilter
                 m_header    = reader.ReadBytes( 26 );
                 m_headerPad = reader.ReadBytes( 4 );
 
-                string header = System.Text.Encoding.GetEncoding("shift_jis").GetString(m_header);
+                string header = Encoding.GetEncoding("shift_jis").GetString(m_header);
 
                 // The header text picks the layout: a header containing "file" has a 10-byte actor
                 // name, one containing "0002" has 20 bytes; anything else is rejected.
