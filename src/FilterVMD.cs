@@ -394,9 +394,9 @@ namespace MMDMotionFilter
                             List<float> pitchCost = new List<float>();
                             List<float> yawCost = new List<float>();
 
-                            List<float> rewriteRoll = new List<float>();
-                            List<float> rewritePitch = new List<float>();
-                            List<float> rewriteYaw = new List<float>();
+                            List<float> sortedRollCost = new List<float>();
+                            List<float> sortedPitchCost = new List<float>();
+                            List<float> sortedYawCost = new List<float>();
 
                             List<MMDPoseDataVMD> diffList = new List<MMDPoseDataVMD>();
 
@@ -426,7 +426,7 @@ namespace MMDMotionFilter
                                 rollVector.X -= (float) System.Math.Cos( list[i].m_roll ) * 2;
                                 rollVector.Y -= (float) System.Math.Sin( list[i].m_roll ) * 2;
                                 rollVectorList.Add(rollVector);
-                                rewriteRoll.Add(rollVector.Length());
+                                sortedRollCost.Add(rollVector.Length());
                                 rollCost.Add(rollVector.Length());
                                
                                 pitchVector.X = (float)System.Math.Cos(list[i - 1].m_pitch);
@@ -437,7 +437,7 @@ namespace MMDMotionFilter
                                 pitchVector.Y -= (float) System.Math.Sin( list[i].m_pitch ) * 2;
                                 pitchVectorList.Add(pitchVector);
                                 pitchCost.Add(pitchVector.Length());
-                                rewritePitch.Add(pitchVector.Length());
+                                sortedPitchCost.Add(pitchVector.Length());
 
                                 yawVector.X = (float)System.Math.Cos(list[i - 1].m_yaw);
                                 yawVector.Y = (float)System.Math.Sin(list[i - 1].m_yaw);
@@ -447,7 +447,7 @@ namespace MMDMotionFilter
                                 yawVector.Y -= (float)System.Math.Sin(list[i].m_yaw) * 2;
                                 yawVectorList.Add(yawVector);
                                 yawCost.Add(yawVector.Length());
-                                rewriteYaw.Add(yawVector.Length());
+                                sortedYawCost.Add(yawVector.Length());
 
                                 double xyzLength = System.Math.Sqrt(System.Math.Pow(tmp.m_xTrance, 2) + System.Math.Pow(tmp.m_yTrance, 2) + System.Math.Pow(tmp.m_zTrance, 2));
                                 xyzCost.Add( xyzLength );
@@ -465,9 +465,9 @@ namespace MMDMotionFilter
                             xCost.Sort();
                             yCost.Sort();
                             zCost.Sort();
-                            rewriteRoll.Sort();
-                            rewritePitch.Sort();
-                            rewriteYaw.Sort();
+                            sortedRollCost.Sort();
+                            sortedPitchCost.Sort();
+                            sortedYawCost.Sort();
 
                             // Example: 100 costs and dparams[0] = 0.9 take the value at index 90
                             // as threshold. A fraction giving index 0 or above the count returns
@@ -483,9 +483,9 @@ namespace MMDMotionFilter
                             double yThreashold   = yCost[xyzCostItr];
                             double zThreashold   = zCost[xyzCostItr];
 
-                            float rollThreashold  = rewriteRoll[rpyCostItr];
-                            float pitchThreashold = rewritePitch[rpyCostItr];
-                            float yawThreashold   = rewriteYaw[rpyCostItr];
+                            float rollThreashold  = sortedRollCost[rpyCostItr];
+                            float pitchThreashold = sortedPitchCost[rpyCostItr];
+                            float yawThreashold   = sortedYawCost[rpyCostItr];
 
                             newList.Add(new MMDPoseDataVMD(list[0]));
 
